@@ -14,7 +14,7 @@ class Config {
 
 class Program {
     const string ApiKey = "YOUR_API_KEY";
-    const string BaseUrl = "https://netmon.example/api/pwa.php";
+    static readonly string BaseUrl = Environment.GetEnvironmentVariable("NETMON_BASE_URL") ?? "https://netmon.example/api/pwa.php";
 
     static async Task Main(string[] args)
     {

@@ -1,0 +1,27 @@
+// Stand-in for the NetMon server (.../api/pwa.php), which is not here: answers the agent's
+// form POSTs in JSON and keeps its users in memory. Usage: dotnet run -- <port>
+var users = new Dictionary<string, string>();
+var app = WebApplication.Create();
+
+app.MapPost("/api/pwa.php", async (HttpRequest req) =>
+{
+    var f = await req.ReadFormAsync();
+    lock (users)
+    {
+        if (f["key"] != "YOUR_API_KEY") return Error("bad key");
+        string nick = f["nickname"];
+        if (f["action"] == "register")
+        {
+            if (users.ContainsValue(nick)) return Error("nickname taken");
+            string id = Guid.NewGuid().ToString("N")[..12];
+            users[id] = nick;
+            Console.WriteLine($"registered @{nick} as {id} ({f["device_id"]})");
+            return Results.Json(new { status = "ok", user_id = id, nickname = nick });
+        }
+        return Error("unknown action");
+    }
+});
+
+app.Run("http://127.0.0.1:" + args[0]);
+
+static IResult Error(string message) => Results.Json(new { status = "error", message });
