@@ -89,6 +89,14 @@ public class AgentTests : IDisposable
 
     JsonNode Config() => JsonNode.Parse(File.ReadAllText(ConfigPath));
 
+    void SaveConfig(JsonNode cfg)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath));
+        File.WriteAllText(ConfigPath, cfg.ToJsonString());
+    }
+
+    static long MinutesAgo(int minutes) => DateTimeOffset.UtcNow.AddMinutes(-minutes).ToUnixTimeMilliseconds();
+
     [Fact]
     public void SetupAsksAgainForAShortNicknameAndRegisters()
     {
@@ -99,5 +107,39 @@ public class AgentTests : IDisposable
         WaitFor(server, $"registered @bobby as {cfg["UserId"]}");
         Assert.Equal("bobby", (string)cfg["Nickname"]);
         Assert.StartsWith("win-", (string)cfg["DeviceId"]);
+    }
+
+    [Fact]
+    public void PushSendsBytesAndMinutesSinceTheLastPush()
+    {
+        var server = StartServer();
+        Agent("carla\n", "pushed 0 bytes"); // LastBytes -1: the first push sends 0
+        WaitFor(server, "push @carla data_bytes=0 session_minutes=0 ");
+
+        var cfg = Config();
+        cfg["LastBytes"] = 1;
+        cfg["LastPushTs"] = MinutesAgo(30);
+        SaveConfig(cfg);
+        Assert.DoesNotContain("Nickname mo", Agent("", "pushed"));
+        cfg = Config();
+        long bytes = (long)cfg["LastBytes"];
+        WaitFor(server, $"push @carla data_bytes={bytes - 1} session_minutes=30 ");
+        Assert.True((long)cfg["LastPushTs"] > MinutesAgo(1));
+
+        // A counter below the saved one (as after a reboot) sends the whole new count.
+        cfg["LastBytes"] = long.MaxValue;
+        SaveConfig(cfg);
+        Agent("", "pushed");
+        WaitFor(server, $"push @carla data_bytes={(long)Config()["LastBytes"]} session_minutes=0 ");
+    }
+
+    [Fact]
+    public void RefusedPushPrintsFailedAndSavesNothing()
+    {
+        StartServer();
+        SaveConfig(new JsonObject { ["Nickname"] = "ghost", ["UserId"] = "nobody", ["DeviceId"] = "win-ghost", ["LastBytes"] = 5, ["LastPushTs"] = 123 });
+        Agent("", "push failed");
+        Assert.Equal(5, (long)Config()["LastBytes"]);
+        Assert.Equal(123, (long)Config()["LastPushTs"]);
     }
 }
