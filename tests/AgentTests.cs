@@ -142,4 +142,18 @@ public class AgentTests : IDisposable
         Assert.Equal(5, (long)Config()["LastBytes"]);
         Assert.Equal(123, (long)Config()["LastPushTs"]);
     }
+
+    [Fact]
+    public void SetupRefusedWhenTheNicknameIsTakenOrTheServerUnreachable()
+    {
+        StartServer();
+        Agent("dora\n", "OK Registered as @dora");
+        foreach (string badUrl in new[] { url, $"http://127.0.0.1:{FreePort()}/api/pwa.php" })
+        {
+            url = badUrl;
+            home = Directory.CreateTempSubdirectory().FullName;
+            Assert.Contains("X Hindi nag-register", Agent("dora\n", null));
+            Assert.Null(Config()["UserId"]);
+        }
+    }
 }

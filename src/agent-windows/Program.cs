@@ -160,10 +160,10 @@ class Program {
             ["platform"] = "Windows",
             ["screen"] = "native",
         };
-        var (ok, raw) = await PostRaw(form);
-        if (!ok) return null;
         try
         {
+            var (ok, raw) = await PostRaw(form);
+            if (!ok) return null;
             using var doc = JsonDocument.Parse(raw);
             var root = doc.RootElement;
             if (root.TryGetProperty("status", out var st) && st.GetString() == "ok")
