@@ -128,8 +128,7 @@ class Program {
                 ["consent"] = "yes",
             };
 
-            bool ok = await Post(form);
-            if (ok)
+            if (await Post(form))
             {
                 cfg.LastBytes = cur;
                 cfg.LastPushTs = nowTs;
@@ -186,8 +185,7 @@ class Program {
         {
             if (File.Exists(path))
             {
-                var json = File.ReadAllText(path);
-                var c = JsonSerializer.Deserialize<Config>(json);
+                var c = JsonSerializer.Deserialize<Config>(File.ReadAllText(path));
                 if (c != null) return c;
             }
         }
